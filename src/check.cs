@@ -444,8 +444,8 @@ namespace NortaLix
         }
 
     /// <summary>
-    /// A file that cannot be opened for exclusive read/write is treated as locked. Only IOException
-    /// is caught; other exceptions, such as access denied, propagate to the caller.
+    /// A file that cannot be opened for exclusive read/write is treated as locked, access denied
+    /// included.
     /// </summary>
     private bool IsFileLocked(string filePath)
     {
@@ -456,7 +456,7 @@ namespace NortaLix
                 stream.Close();
             }
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
             // Файл заблокирован или используется
             return true;
