@@ -199,7 +199,7 @@ namespace NortaLix
 
                 try
                 {
-                    await client.DownloadFileTaskAsync(new Uri(FFmpegDownloadLink), zipFilePath);
+                    await client.DownloadFileTaskAsync(new Uri(Environment.GetEnvironmentVariable("NORTALIX_FFMPEG_URL") ?? FFmpegDownloadLink), zipFilePath);
                 }
                 catch (Exception ex)
                 {

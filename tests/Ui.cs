@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -10,7 +11,8 @@ using Xunit;
 
 namespace NortaLix.Tests
 {
-    // Drives a real window as a user would: finds its controls and pumps its messages.
+    // Drives a real window as a user would: finds its controls, pumps its messages and answers
+    // its modal dialogs.
     static class Ui
     {
         // Shows the window that the program opens for these arguments.
@@ -48,6 +50,33 @@ namespace NortaLix.Tests
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
+        }
+
+        // Answers the modal dialogs that the window opens: a file dialog picks the file, a
+        // message box is closed. Returns the message boxes' texts.
+        public static List<string> AnswerDialogs(Form window, string file)
+        {
+            var messages = new List<string>();
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != window).ToArray())
+                {
+                    var open = All(dialog).OfType<Button>().FirstOrDefault(b => b.Text == "Open");
+                    if (open != null)
+                    {
+                        All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                        open.PerformClick();
+                        continue;
+                    }
+                    // Mono's message box keeps its text in this field.
+                    messages.Add((string)dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog));
+                    dialog.Close();
+                }
+            };
+            timer.Start();
+            window.Disposed += (s, e) => timer.Dispose();
+            return messages;
         }
 
         public static int Run(string program, string arguments)
