@@ -44,13 +44,14 @@ namespace NortaLix.Tests
             Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(root, "work")).FullName;
             File.WriteAllLines("hash.txt", new[] { Hex(MD5.Create(), byMd5).ToLowerInvariant(), " " + Hex(SHA1.Create(), bySha1) });
 
-            using (var window = Ui.Open(Path.Combine(root, "one"), Path.Combine(root, "two")))
+            using (var window = Ui.Open(Path.Combine(root, "one"), Path.Combine(root, "missing"), Path.Combine(root, "two")))
             {
                 var shown = Ui.Record(Ui.Find<Label>(window, "Результаты сканирования:"));
                 var launch = Ui.Find<Button>(window, "Запуск");
                 launch.PerformClick();
                 Ui.WaitFor(() => launch.Visible);
 
+                Assert.Contains(shown, t => t.Contains("Ошибка доступа к каталогу " + Path.Combine(root, "missing") + "\\: "));
                 Func<string, string> verdict = name => shown.First(t => t.Contains(name));
                 Assert.StartsWith("Пропущен файл: ", verdict("photo.JPG"));
                 Assert.EndsWith("photo.JPG (не проверяется) ", verdict("photo.JPG"));
