@@ -410,7 +410,7 @@ namespace NortaLix
                 {
                     StartInfo = new ProcessStartInfo
                     {
-                        FileName = "MpCmdRun.exe",
+                        FileName = Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles"), "Windows Defender", "MpCmdRun.exe"),
                         Arguments = "-Scan -ScanType 3 -File \"" + filePath + "\"",
                         WindowStyle = ProcessWindowStyle.Hidden,
                         UseShellExecute = false,
@@ -422,6 +422,7 @@ namespace NortaLix
                 // while the parent waits.
                 string result = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                process.Dispose();
                 if (result.Contains("Threat detected"))
                 {
                     return true;
@@ -518,7 +519,7 @@ namespace NortaLix
             }
 
             progressLabel.Text = $"Проверка: {filesScannedCount}/{allFilesToScan.Count}";
-            timeElapsedLabel.Text = "Прошло: " + stopwatch.Elapsed.ToString(@"hh\:mm\:ss");
+            timeElapsedLabel.Text = "Прошло: " + ((int)stopwatch.Elapsed.TotalHours).ToString("00") + stopwatch.Elapsed.ToString(@"\:mm\:ss");
 
             if (stopwatch.Elapsed.TotalSeconds > 0 && filesScannedCount > 0)
             {
@@ -526,7 +527,7 @@ namespace NortaLix
                 // s for 100 scanned gives 300 × 0.4 = 120 s, shown as 00:02:00. A total cleared
                 // below the count makes this negative.
                 TimeSpan timeLeft = TimeSpan.FromSeconds((allFilesToScan.Count - filesScannedCount) * (stopwatch.Elapsed.TotalSeconds / filesScannedCount));
-                timeLeftLabel.Text = "Осталось примерно: " + timeLeft.ToString(@"hh\:mm\:ss");
+                timeLeftLabel.Text = "Осталось примерно: " + ((int)timeLeft.TotalHours).ToString("00") + timeLeft.ToString(@"\:mm\:ss");
             }
             else
             {
