@@ -385,12 +385,12 @@ namespace NortaLix
             if (!string.IsNullOrEmpty(loadedVideoPath))
             {
                 outputPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NortaLixF", Path.GetFileNameWithoutExtension(loadedVideoPath) + "." + formatToConvert);
-                ffmpegArgs = $"-i \"{loadedVideoPath}\" \"{outputPath}\"";
+                ffmpegArgs = $"-y -i \"{loadedVideoPath}\" \"{outputPath}\"";
             }
             else if (!string.IsNullOrEmpty(loadedImagePath))
             {
                 outputPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NortaLixF", Path.GetFileNameWithoutExtension(loadedImagePath) + "." + formatToConvert);
-                ffmpegArgs = $"-i \"{loadedImagePath}\" \"{outputPath}\"";
+                ffmpegArgs = $"-y -i \"{loadedImagePath}\" \"{outputPath}\"";
             }
 
             string dir = Path.GetDirectoryName(outputPath);
@@ -439,6 +439,15 @@ namespace NortaLix
             await Task.Run(() => ffmpegProcess.WaitForExit());
 
             await progressTask;
+            int exitCode = ffmpegProcess.ExitCode;
+            ffmpegProcess.Dispose();
+
+            if (exitCode != 0)
+            {
+                conversionStatusLabel.Text = "Ошибка конвертации";
+                MessageBox.Show("Ошибка конвертации: FFmpeg завершился с кодом " + exitCode);
+                return;
+            }
 
             MessageBox.Show("Конвертация завершена! Выходной файл: " + outputPath, "Готово", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
@@ -457,6 +466,7 @@ namespace NortaLix
             process.Start();
             string output = process.StandardError.ReadToEnd();
             process.WaitForExit();
+            process.Dispose();
 
             Match match = Regex.Match(output, @"Duration: (\d{2}:\d{2}:\d{2}\.\d{2})");
             if (match.Success)

@@ -75,6 +75,11 @@ namespace NortaLix.Tests
             Assert.Equal(0, Ui.Run("ffmpeg", "-v error -f lavfi -i testsrc=duration=2:size=64x64:rate=10 -pix_fmt yuv420p \"" + clip + "\""));
             string info = Convert("Видео", "Загрузить видео", clip, "avi");
             Assert.Contains("Длительность: 00:00:02.00", info);
+
+            // A file that FFmpeg cannot read is reported as an error, not as a finished conversion.
+            string broken = Path.Combine(media, "broken.mp4");
+            File.WriteAllText(broken, "not a video");
+            Convert("Видео", "Загрузить видео", broken, "avi", false);
         }
 
         [Fact]
@@ -88,7 +93,7 @@ namespace NortaLix.Tests
 
         // Loads the file in the converter with FFmpeg installed and converts it to the first format
         // offered, which must be the expected one; returns the file's information as shown.
-        string Convert(string choice, string load, string file, string format)
+        string Convert(string choice, string load, string file, string format, bool converts = true)
         {
             if (!File.Exists(Path.Combine(FFmpegDir, "bin", "ffmpeg.exe")))
                 new FastZip().ExtractZip(new Uri(Environment.GetEnvironmentVariable("NORTALIX_FFMPEG_URL")).LocalPath, Path.Combine(FFmpegDir, "bin"), null);
@@ -109,6 +114,12 @@ namespace NortaLix.Tests
 
                 Ui.Find<Button>(window, "Конвертировать").PerformClick();
                 Ui.WaitFor(() => messages.Count == 2);
+                if (!converts)
+                {
+                    Assert.StartsWith("Ошибка конвертации: FFmpeg завершился с кодом ", messages[1]);
+                    Assert.False(File.Exists(output));
+                    return info;
+                }
                 Assert.Equal("Конвертация завершена! Выходной файл: " + output, messages[1]);
                 Assert.Equal("Конвертация завершена", Ui.Find<Label>(window, "Конвертация").Text);
                 Assert.All(Ui.All(window).OfType<ProgressBar>().Where(bar => bar.Visible), bar => Assert.Equal(100, bar.Value));
