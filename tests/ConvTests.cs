@@ -92,7 +92,8 @@ namespace NortaLix.Tests
         }
 
         // Loads the file in the converter with FFmpeg installed and converts it to the first format
-        // offered, which must be the expected one; returns the file's information as shown.
+        // offered, which must be the expected one; returns the file's information as shown. With
+        // converts false, FFmpeg must fail and the failure be reported, with no output file.
         string Convert(string choice, string load, string file, string format, bool converts = true)
         {
             if (!File.Exists(Path.Combine(FFmpegDir, "bin", "ffmpeg.exe")))
