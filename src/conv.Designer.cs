@@ -238,9 +238,9 @@ namespace NortaLix
                             }
 
                             using (var entryStream = zf.GetInputStream(zipEntry))
-                            using (var streamWriter = File.Create(destinationPath))
+                            using (var fileStream = File.Create(destinationPath))
                             {
-                                await entryStream.CopyToAsync(streamWriter);
+                                await entryStream.CopyToAsync(fileStream);
                             }
                         }
                     }
@@ -546,12 +546,12 @@ namespace NortaLix
                     await Task.Delay(100);
                 }
 
-                string[] videoFormats = new[] { "jpg", "jpeg", "png", "bmp", "gif", "webp", "tiff", "tif", "avif", "heic", "heif", "ico" }
+                string[] imageFormats = new[] { "jpg", "jpeg", "png", "bmp", "gif", "webp", "tiff", "tif", "avif", "heic", "heif", "ico" }
                     .Where(f => f != currentExt)
                     .ToArray();
 
                 formatComboBox.Items.Clear();
-                formatComboBox.Items.AddRange(videoFormats);
+                formatComboBox.Items.AddRange(imageFormats);
                 formatComboBox.SelectedIndex = 0;
                 formatComboBox.Visible = true;
 
@@ -598,9 +598,9 @@ namespace NortaLix
                 durationStr = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
 
-                if (double.TryParse(durationStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double durationMs))
+                if (double.TryParse(durationStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double durationSeconds))
                 {
-                    videoDuration = TimeSpan.FromSeconds(durationMs);
+                    videoDuration = TimeSpan.FromSeconds(durationSeconds);
                 }
             }
             catch (Exception ex)
