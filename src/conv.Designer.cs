@@ -177,7 +177,7 @@ namespace NortaLix
             this.Controls.Add(photoButton);
         }
 
-        private async System.Threading.Tasks.Task InstallFFmpeg()
+        private async Task InstallFFmpeg()
         {
             string zipFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.zip");
             string extractPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg");
@@ -511,7 +511,7 @@ namespace NortaLix
 
         private async void LoadPhotoButton_Click(object sender, EventArgs e)
         {
-            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+            OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.Title = "Выберите файл изображения";
             openFileDialog.Filter = "Изображения|*.jpg;*.jpeg;*.png;*.gif;*.bmp|Все файлы|*.*";
 
@@ -566,7 +566,7 @@ namespace NortaLix
             string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg", "bin");
             string ffmpeg = Path.Combine(dir, "ffmpeg.exe");
 
-            if (Directory.Exists(dir) && System.IO.File.Exists(ffmpeg))
+            if (Directory.Exists(dir) && File.Exists(ffmpeg))
             {
                 ffmpegPath = dir;
                 isInstalled = true;
