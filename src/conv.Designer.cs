@@ -271,7 +271,6 @@ namespace NortaLix
 
             this.Size = new System.Drawing.Size(700, 400);
             this.Text = "Конвертация main";
-            this.Size = new System.Drawing.Size(700, 400);
             this.CenterToScreen();
 
             videoButton.Visible = true;
