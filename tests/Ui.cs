@@ -65,7 +65,14 @@ namespace NortaLix.Tests
                     var open = All(dialog).OfType<Button>().FirstOrDefault(b => b.Text == "Open");
                     if (open != null)
                     {
-                        All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                        // The program's folder is opened first: Mono's dialog starts in the folder that it
+                        // last stood in, kept in the user's ~/.mono, and while that folder is missing it
+                        // refuses every file with a message box that this tick, not yet returned, would
+                        // never close.
+                        var name = All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                        name.Text = AppDomain.CurrentDomain.BaseDirectory;
+                        open.PerformClick();
+                        name.Text = file;
                         open.PerformClick();
                         continue;
                     }
